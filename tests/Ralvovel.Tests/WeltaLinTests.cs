@@ -1,0 +1,62 @@
+using System;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Reflection;
+using System.Threading;
+using Microsoft.Win32;
+using Mono.Data.Sqlite;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace Ralvovel.Tests
+{
+    public class WeltaLinTests
+    {
+        [Fact]
+        public void MainReplacesTheContextsLabelsInTheDatabase()
+        {
+            string dir = AppDomain.CurrentDomain.BaseDirectory;
+            string file = Path.Combine(dir, "labels.db");
+            File.Delete(file);
+            using (SqliteConnection db = new SqliteConnection("Data Source=" + file))
+            {
+                db.Open();
+                new SqliteCommand(File.ReadAllText(Path.Combine(dir, "Labels.sql")) +
+                    "insert into Labels values (1033, 'en', 'Old', 'old', 'elink'); insert into Labels values (1033, 'en', 'Kept', 'kept', 'other');", db).ExecuteNonQuery();
+            }
+            TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            new Thread(() => SqlServerStandIn.TdsListener.Main(new[] { port.ToString(), file })) { IsBackground = true }.Start();
+            Thread.Sleep(500);
+            Registry.LocalMachine.CreateSubKey(@"SOFTWARE\Microsoft\MSCRMIntegration\RALVOVEL")
+                .SetValue("database", "Data Source=127.0.0.1," + port + ";User ID=sa;Password=any");
+            StringWriter output = new StringWriter();
+            TextWriter console = Console.Out;
+            Console.SetOut(output);
+            Environment.CurrentDirectory = dir;
+            try
+            {
+                Assembly.Load("WeltaLin").GetType("WeltaLin.Program")
+                    .GetMethod("Main", BindingFlags.Static | BindingFlags.NonPublic).Invoke(null, new object[] { new string[0] });
+            }
+            finally
+            {
+                Console.SetOut(console);
+            }
+            Assert.Contains("Updated context: elink", output.ToString());
+            Assert.Contains("Finished updating translations to database", output.ToString());
+            using (SqliteConnection db = new SqliteConnection("Data Source=" + file))
+            {
+                db.Open();
+                Assert.Equal(6L, new SqliteCommand("select count(*) from Labels where Context = 'elink'", db).ExecuteScalar());
+                Assert.Equal("Absenden", new SqliteCommand("select Display from Labels where Name = 'LblBtnSubmit' and LanguageId = 1031", db).ExecuteScalar());
+                Assert.Equal(0L, new SqliteCommand("select count(*) from Labels where Name = 'Old'", db).ExecuteScalar());
+                Assert.Equal(1L, new SqliteCommand("select count(*) from Labels where Context = 'other'", db).ExecuteScalar());
+            }
+        }
+    }
+}
