@@ -347,7 +347,7 @@ namespace KeepAliveService
 			// KeepAliveService
 			// 
 			this.CanPauseAndContinue = true;
-			this.ServiceName = "Keep Alive";
+			this.ServiceName = "KeepAliveService";
 		}
 	}
 }

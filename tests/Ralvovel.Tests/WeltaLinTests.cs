@@ -1,7 +1,5 @@
 using System;
 using System.IO;
-using System.Net;
-using System.Net.Sockets;
 using System.Reflection;
 using System.Threading;
 using Microsoft.Win32;
@@ -26,10 +24,7 @@ namespace Ralvovel.Tests
                 new SqliteCommand(File.ReadAllText(Path.Combine(dir, "Labels.sql")) +
                     "insert into Labels values (1033, 'en', 'Old', 'old', 'elink'); insert into Labels values (1033, 'en', 'Kept', 'kept', 'other');", db).ExecuteNonQuery();
             }
-            TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
+            int port = Ports.Free();
             new Thread(() => SqlServerStandIn.TdsListener.Main(new[] { port.ToString(), file })) { IsBackground = true }.Start();
             Thread.Sleep(500);
             Registry.LocalMachine.CreateSubKey(@"SOFTWARE\Microsoft\MSCRMIntegration\RALVOVEL")
