@@ -85,7 +85,7 @@ namespace CrmStandIn
             data.Save(FileName);
         }
 
-        internal static AttributeType AttributeType(string entity, string attribute)
+        internal static AttributeType Metadata(string entity, string attribute)
         {
             return Type(XElement.Load(FileName).Elements(entity).Elements(attribute).First());
         }
@@ -172,7 +172,7 @@ namespace CrmStandIn
             if (entity != "activityparty") return data.Elements(entity);
             // Activity parties are the party lists of the activities.
             return from activity in data.Elements()
-                   from list in activity.Elements().Where(a => Type(a) == Microsoft.Crm.Sdk.Metadata.AttributeType.PartyList)
+                   from list in activity.Elements().Where(a => Type(a) == AttributeType.PartyList)
                    from party in list.Elements("party")
                    select new XElement("activityparty",
                        Attribute("activityid", new Lookup(activity.Name.LocalName, new Guid(Key(activity).Value)), null),
@@ -190,7 +190,7 @@ namespace CrmStandIn
 
         private static XElement Key(XElement record)
         {
-            return record.Elements().First(a => Type(a) == Microsoft.Crm.Sdk.Metadata.AttributeType.PrimaryKey);
+            return record.Elements().First(a => Type(a) == AttributeType.PrimaryKey);
         }
 
         private static AttributeType Type(XElement attribute)
@@ -203,17 +203,17 @@ namespace CrmStandIn
         {
             switch (Type(attribute))
             {
-                case Microsoft.Crm.Sdk.Metadata.AttributeType.PrimaryKey: return new Key(new Guid(attribute.Value));
-                case Microsoft.Crm.Sdk.Metadata.AttributeType.Integer: return new CrmNumber(int.Parse(attribute.Value));
-                case Microsoft.Crm.Sdk.Metadata.AttributeType.Boolean: return new CrmBoolean(bool.Parse(attribute.Value));
-                case Microsoft.Crm.Sdk.Metadata.AttributeType.Money: return new CrmMoney(decimal.Parse(attribute.Value, CultureInfo.InvariantCulture));
-                case Microsoft.Crm.Sdk.Metadata.AttributeType.DateTime: return new CrmDateTime { Value = attribute.Value };
-                case Microsoft.Crm.Sdk.Metadata.AttributeType.Picklist: return new Picklist(int.Parse(attribute.Value)) { name = (string)attribute.Attribute("name") };
-                case Microsoft.Crm.Sdk.Metadata.AttributeType.Owner: return new Owner { type = (string)attribute.Attribute("entity"), Value = new Guid(attribute.Value) };
-                case Microsoft.Crm.Sdk.Metadata.AttributeType.Lookup:
-                case Microsoft.Crm.Sdk.Metadata.AttributeType.Customer:
+                case AttributeType.PrimaryKey: return new Key(new Guid(attribute.Value));
+                case AttributeType.Integer: return new CrmNumber(int.Parse(attribute.Value));
+                case AttributeType.Boolean: return new CrmBoolean(bool.Parse(attribute.Value));
+                case AttributeType.Money: return new CrmMoney(decimal.Parse(attribute.Value, CultureInfo.InvariantCulture));
+                case AttributeType.DateTime: return new CrmDateTime { Value = attribute.Value };
+                case AttributeType.Picklist: return new Picklist(int.Parse(attribute.Value)) { name = (string)attribute.Attribute("name") };
+                case AttributeType.Owner: return new Owner { type = (string)attribute.Attribute("entity"), Value = new Guid(attribute.Value) };
+                case AttributeType.Lookup:
+                case AttributeType.Customer:
                     return new Lookup((string)attribute.Attribute("entity"), new Guid(attribute.Value)) { name = (string)attribute.Attribute("name") };
-                case Microsoft.Crm.Sdk.Metadata.AttributeType.PartyList:
+                case AttributeType.PartyList:
                     return attribute.Elements("party").Select(party =>
                     {
                         DynamicEntity activityparty = new DynamicEntity("activityparty");

@@ -80,7 +80,7 @@ namespace Microsoft.Crm.SdkTypeProxy.Metadata
             RetrieveAttributeRequest attribute = (RetrieveAttributeRequest)request;
             return new RetrieveAttributeResponse
             {
-                AttributeMetadata = new AttributeMetadata { AttributeType = new CrmAttributeType { Value = CrmData.AttributeType(attribute.EntityLogicalName, attribute.LogicalName) } }
+                AttributeMetadata = new AttributeMetadata { AttributeType = new CrmAttributeType { Value = CrmData.Metadata(attribute.EntityLogicalName, attribute.LogicalName) } }
             };
         }
     }
