@@ -60,7 +60,7 @@ namespace Ralvovel.Tests
             web.Hit(Recipient + "&l=1E000000-0000-0000-0000-000000000001", null, out location);
 
             Assert.Equal("http://www.example.com/offers?from=Spring mailing", location);
-            Assert.Equal("2", (string)Crm.Records("email").Single().Element("ralvovel_readcount"));
+            Assert.Equal("2", (string)Crm.Record("email", "activityid", "{F0000000-0000-0000-0000-000000000001}").Element("ralvovel_readcount"));
             var click = Crm.Records("ralvovel_emailclick").Single();
             Assert.Equal(new Guid("1E000000-0000-0000-0000-000000000001"), new Guid(click.Element("ralvovel_emaillinkid").Value));
             Assert.Equal(new Guid("E0000000-0000-0000-0000-000000000001"), new Guid(click.Element("ralvovel_campaignid").Value));
