@@ -54,7 +54,7 @@ namespace Ralvovel.Tests
             TextWriter console = Console.Out;
             Console.SetOut(log);
             string eml;
-            try { eml = Send("<SignCertificate>00 11</SignCertificate>"); }
+            try { eml = Send("<SignCertificate>00 11</SignCertificate><TransferEncoding>QuotedPrintable</TransferEncoding><PlainTextAlternative>true</PlainTextAlternative>"); }
             finally { Console.SetOut(console); }
 
             MimeMessage mail = MimeMessage.Load(new MemoryStream(System.Text.Encoding.UTF8.GetBytes(eml)));
@@ -65,6 +65,8 @@ namespace Ralvovel.Tests
             Assert.Equal("\"Sales\" <sales@contoso.example>", mail.From.ToString());
             Assert.Contains("<title>Offer</title><style>td { color: red; }</style></head><body><table><tr><td>Hi Ann</td></tr></table>", mail.HtmlBody);
             Assert.Contains(">~~~ RALVOVEL - adding intelligence to email ~~~</a>", mail.HtmlBody);
+            Assert.Equal("Hi Ann\n~~~ RALVOVEL - adding intelligence to email ~~~", mail.TextBody.Replace("\r", ""));
+            Assert.All(mail.BodyParts.OfType<TextPart>().Where(part => !part.IsAttachment), part => Assert.Equal(ContentEncoding.QuotedPrintable, part.ContentTransferEncoding));
             MimePart[] attachments = mail.Attachments.OfType<MimePart>().ToArray();
             Assert.Equal("hello.txt", attachments[0].FileName);
             Assert.Equal("text/plain", attachments[0].ContentType.MimeType);
