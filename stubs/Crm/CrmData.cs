@@ -46,14 +46,17 @@ namespace CrmStandIn
         internal static Guid Create(DynamicEntity entity)
         {
             XElement data = XElement.Load(FileName);
-            Guid id = Guid.NewGuid();
             XElement record = new XElement(entity.Name);
-            if (!entity.Properties.Any(p => p.Value is Key))
-                record.Add(Attribute(entity.Name + "id", new Key(id), null));
+            Key key = entity.Properties.Select(p => p.Value).OfType<Key>().FirstOrDefault();
+            if (key == null)
+            {
+                key = new Key(Guid.NewGuid());
+                record.Add(Attribute(entity.Name + "id", key, null));
+            }
             record.Add(entity.Properties.Select(p => Attribute(p.Name, p.Value, null)));
             data.Add(record);
             data.Save(FileName);
-            return entity.Properties.Select(p => p.Value).OfType<Key>().Select(k => k.Value).DefaultIfEmpty(id).First();
+            return key.Value;
         }
 
         internal static void Update(DynamicEntity entity)

@@ -164,10 +164,14 @@ namespace Microsoft.Crm.Tools.Email.Providers
         private static Proxy.activityparty[] Parties(DynamicEntity email, string name)
         {
             DynamicEntity[] parties = (DynamicEntity[])Value(email, name);
-            return parties == null ? null : parties.Select(p => new Proxy.activityparty
+            return parties == null ? null : parties.Select(p =>
             {
-                addressused = (string)p.Properties["addressused"],
-                partyid = p.Properties.Contains("partyid") ? new Proxy.Lookup { type = ((Lookup)p.Properties["partyid"]).type, name = ((Lookup)p.Properties["partyid"]).name, Value = ((Lookup)p.Properties["partyid"]).Value } : null
+                Lookup party = p.Properties.Contains("partyid") ? (Lookup)p.Properties["partyid"] : null;
+                return new Proxy.activityparty
+                {
+                    addressused = (string)p.Properties["addressused"],
+                    partyid = party == null ? null : new Proxy.Lookup { type = party.type, name = party.name, Value = party.Value }
+                };
             }).ToArray();
         }
     }
