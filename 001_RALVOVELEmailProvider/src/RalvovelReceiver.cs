@@ -136,6 +136,10 @@ namespace RALVOVELEmailProvider
                         oMessage.To = oMessage.To + ";" + oMessage.BCC;
                         oMessage.BCC = String.Empty;
                     }
+                    mStream = oMessage.GetStream();
+                    pop3EmailMessage = new Pop3EmailMessage(mStream.ReadText(-1), this.logger, position);
+                    mStream.Close();
+                    mStream = null;
                 }
             }
             catch (Exception exception)
@@ -143,7 +147,7 @@ namespace RALVOVELEmailProvider
                 this.logger.Log(EventLogEntryType.Error, LogLevel.High,
                     String.Format("{0}\r\n{1}\r\n{2}\r\n{3}\r\n{4}", EmailConstants.cLogErrorReceiver, emailMessage.Subject, this.MailboxName, this.serverUri, exception.ToString()));
             }
-            base.DeliverMessageInternal(emailMessage);
+            base.DeliverMessageInternal(pop3EmailMessage);
         }
         #endregion
 

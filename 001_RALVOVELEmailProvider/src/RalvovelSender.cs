@@ -45,6 +45,9 @@ namespace RALVOVELEmailProvider
 
             this.license = providerConfiguration.ConfigNodeReader.GetCheckedStringValue("RALVOVELLicense", "", false);
 
+            // Set the profilename to be used for logging errors
+            SetProfileName(providerConfiguration);
+
             // Set the encryption and signing certificates to be used
             this.SetCertificates(providerConfiguration);
 
@@ -53,9 +56,6 @@ namespace RALVOVELEmailProvider
 
             // Set send as PlainTextAlternative if config is set to true
             SetPlainTextAlternative(providerConfiguration);
-
-            // Set the profilename to be used for logging errors
-            SetProfileName(providerConfiguration);
         }
 
         #endregion
@@ -125,6 +125,11 @@ namespace RALVOVELEmailProvider
             {
                 this.logger.Log(EventLogEntryType.Error, LogLevel.High,
                     String.Format("{0}\r\n{1}\r\n{2}\r\n{3}\r\n{4}", EmailConstants.cLogErrorSender, sendEmail.subject, sendEmail.torecipients, this.serverUri, exception.ToString()));
+                // A mail that is to be signed or encrypted is not sent in plain form instead.
+                if (this.signingCert != null || this.encryptionCert != null)
+                {
+                    throw;
+                }
             }
             return base.PrepareMessage(sendEmail);
         }

@@ -35,6 +35,7 @@ namespace KeepAliveService
 			InitializeComponent();
 			Log = new WindowsEventLog(EventLog);
 			LastUrlsCount = -1;
+			LastServersCount = -1;
 		}
 
 		/// <summary>
@@ -44,8 +45,9 @@ namespace KeepAliveService
 		{
 			InitializeComponent();
 			Log = log;
-			// Starting at -1 means the first read that finds no URLs still logs a warning.
+			// Starting at -1 means the first read that finds no URLs or servers still logs a warning.
 			LastUrlsCount = -1;
+			LastServersCount = -1;
 		}
 
 		protected override void OnStart(string[] args)
@@ -114,11 +116,19 @@ namespace KeepAliveService
 					// queue is empty, the file is reread and CRM queried again.
 					if (Urls == null || Urls.Count == 0 || Servers == null || Servers.Count == 0 || UrlsToPing.Count == 0)
 					{
-						ReadServerAndUrlConfiguration();
-						CreateUrlList();
-						if (log)
+						// A file or CRM that can't be read is logged, and the queue rebuilt on the next pass.
+						try
 						{
-							Log.Add(System.Diagnostics.EventLogEntryType.Information, "Found " + UrlsToPing.Count + " views to poll.");
+							ReadServerAndUrlConfiguration();
+							CreateUrlList();
+							if (log)
+							{
+								Log.Add(System.Diagnostics.EventLogEntryType.Information, "Found " + UrlsToPing.Count + " views to poll.");
+							}
+						}
+						catch (Exception ex)
+						{
+							Log.Add(System.Diagnostics.EventLogEntryType.Error, ex);
 						}
 					}
 					Thread.Sleep(1000);

@@ -114,7 +114,7 @@ namespace TeldaLia{
                 string recipid = qParms["r"];
                 Lookup recipLup = (emdto.Properties.Contains("partyid")) ? (Lookup)emdto.Properties["partyid"] : new Lookup(RalvovelServices.GetRecipientType(recipid, svc), new Guid(recipid));
                 Lookup emlrefLup = new Lookup("email", ((Key)emd.Properties["activityid"]).Value);
-                Lookup regardLup = (Lookup)emd.Properties["regardingobjectid"];
+                Lookup regardLup = emd.Properties.Contains("regardingobjectid") ? (Lookup)emd.Properties["regardingobjectid"] : null;
                 PropertyCollection ecProps = new PropertyCollection();
                 ecProps.Add(CrmTypes.CreateOwnerProperty("ownerid", (Owner)emd.Properties["ownerid"]));
                 ecProps.Add(CrmTypes.CreateStringProperty("ralvovel_name", (string)emd.Properties["subject"]));
@@ -149,7 +149,7 @@ namespace TeldaLia{
                 }
                 XPathNavigator actvrec;
                 var em = svc.Fetch(string.Format("<fetch mapping=\"logical\" count=\"50\" version=\"1.0\"><entity name=\"email\"><filter><condition attribute=\"activityid\" operator=\"eq\" value=\"{0}\" /></filter><link-entity name=\"campaignactivity\" from=\"activityid\" to=\"regardingobjectid\" alias=\"ca\" link-type=\"outer\"><attribute name=\"subject\" /><attribute name=\"regardingobjectid\" /></link-entity><link-entity name=\"bulkoperation\" from=\"activityid\" to=\"regardingobjectid\" alias=\"bo\" link-type=\"outer\"><attribute name=\"subject\" /></link-entity></entity></fetch>", SecurityElement.Escape(qParms["e"])));
-                switch (regardLup.type) {
+                switch (regardLup == null ? null : regardLup.type) {
                     case "campaignactivity":
                         actvrec = RalvovelServices.getNode(em, "//ca.regardingobjectid");
                         if (actvrec != null) {
@@ -492,7 +492,8 @@ namespace TeldaLia{
             if (encorg == null) {
                 string spath = Path.Combine(mapPath, @"styles/template.xslt");
                 encorg = new XslCompiledTransform();
-                encorg.Load(new XmlTextReader(spath));
+                using (XmlTextReader reader = new XmlTextReader(spath))
+                    encorg.Load(reader);
                 RalvovelServices.addCacheObject(ekey, encorg);
             }
             return encorg;

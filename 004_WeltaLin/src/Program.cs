@@ -83,9 +83,11 @@ namespace WeltaLin
                         	}
 
 							cmd.CommandText = sqlUpdate.ToString();
-							// Each context runs as its own batch, so if a later context fails,
-							// contexts already written stay changed.
+							// Each context runs as its own batch and transaction, so a context whose
+							// insert fails keeps its labels, and contexts already written stay changed.
+							cmd.Transaction = conn.BeginTransaction();
 							cmd.ExecuteNonQuery();
+							cmd.Transaction.Commit();
                        
                        		Console.Write("Updated context: " + contextId + Environment.NewLine);
                         	System.Threading.Thread.Sleep(1000); // added to enable user to see updated contexts..

@@ -1,6 +1,6 @@
 // Stand-in for Microsoft SQL Server, which can't be had here: a small TDS listener on 127.0.0.1
 // that accepts any login and runs each SQL batch on a SQLite file through Mono.Data.Sqlite.
-// Written from what Mono's SqlClient sends: PRELOGIN, LOGIN7, then SQL batches.
+// Written from what Mono's SqlClient sends: PRELOGIN, LOGIN7, then SQL batches and transaction requests.
 // Start: mono SqlServerStandIn.exe <port> <sqlite file>
 using System;
 using System.IO;
@@ -44,6 +44,8 @@ namespace SqlServerStandIn
                         Send(stream, Concat(LoginAck(message), Done(0, 0)));
                     else if (type == 0x01) // SQL batch
                         Send(stream, Run(db, message));
+                    else if (type == 0x0E) // transaction manager request: begin, commit or rollback
+                        Send(stream, Transaction(db, message));
                 }
             }
         }
@@ -87,6 +89,11 @@ namespace SqlServerStandIn
             string sql = Encoding.Unicode.GetString(batch, headers, batch.Length - headers);
             // T-SQL needs no semicolon between statements; SQLite does.
             sql = Regex.Replace(sql, @"^\s*(?=(insert|delete|update|create|drop)\b)", ";", RegexOptions.IgnoreCase | RegexOptions.Multiline);
+            return Execute(db, sql);
+        }
+
+        private static byte[] Execute(SqliteConnection db, string sql)
+        {
             try
             {
                 using (SqliteCommand command = new SqliteCommand(sql, db))
@@ -96,6 +103,16 @@ namespace SqlServerStandIn
             {
                 return Concat(Error(exception.Message), Done(0x02, 0));
             }
+        }
+
+        // Request types 5, 7 and 8 after ALL_HEADERS; the ENVCHANGE (8, 9 or 10) gives the client the
+        // one transaction descriptor of the connection as begun or ended.
+        private static byte[] Transaction(SqliteConnection db, byte[] request)
+        {
+            int kind = BitConverter.ToUInt16(request, BitConverter.ToInt32(request, 0));
+            byte[] descriptor = { 8, 1, 0, 0, 0, 0, 0, 0, 0 };
+            byte[] change = kind == 5 ? Concat(Concat(new byte[] { 8 }, descriptor), new byte[] { 0 }) : Concat(new byte[] { (byte)(kind + 2), 0 }, descriptor);
+            return Concat(Token(0xE3, change), Execute(db, kind == 5 ? "begin" : kind == 7 ? "commit" : "rollback"));
         }
 
         private static byte[] LoginAck(byte[] login)

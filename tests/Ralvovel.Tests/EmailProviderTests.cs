@@ -78,8 +78,16 @@ namespace Ralvovel.Tests
         [Fact]
         public void SenderSignsAndEncryptsForTheRecipient()
         {
-            MimeMessage mail = MimeMessage.Load(new MemoryStream(System.Text.Encoding.UTF8.GetBytes(Send(
-                "<SignCertificate>" + Sales + "</SignCertificate><EncryptCertificate>" + Sales + "</EncryptCertificate>"))));
+            string secure = "<SignCertificate>" + Sales + "</SignCertificate><EncryptCertificate>" + Sales + "</EncryptCertificate>";
+            string data = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "crmdata.xml");
+            string records = File.ReadAllText(data);
+            // An attachment that can't be decoded: the mail is not sent in plain form instead.
+            File.WriteAllText(data, records.Replace("aGVsbG8=", "*"));
+            new RalvovelSender(Configuration(secure), new ManualResetEvent(false)).Run();
+            Assert.Empty(Directory.GetFiles("pickup"));
+            File.WriteAllText(data, records);
+
+            MimeMessage mail = MimeMessage.Load(new MemoryStream(System.Text.Encoding.UTF8.GetBytes(Send(secure))));
 
             Assert.Equal("application/x-pkcs7-mime", mail.Body.ContentType.MimeType);
             Assert.Equal("enveloped-data", mail.Body.ContentType.Parameters["smime-type"]);

@@ -66,6 +66,10 @@ namespace Ralvovel.Tests
             Assert.Equal(new Guid("E0000000-0000-0000-0000-000000000001"), new Guid(click.Element("ralvovel_campaignid").Value));
             Assert.Equal("Spring mailing", (string)click.Element("ralvovel_activity"));
             Assert.Equal("5", (string)click.Element("ralvovel_clicktype"));
+
+            // An e-mail regarding no record: the click is still recorded.
+            web.Hit(Recipient.Replace("F0000000-0000-0000-0000-000000000001", "F0000000-0000-0000-0000-000000000011") + "&l=1E000000-0000-0000-0000-000000000001", null, out location);
+            Assert.Equal("Offer", (string)Crm.Records("ralvovel_emailclick").Last().Element("ralvovel_name"));
         }
 
         [Fact]

@@ -33,10 +33,10 @@ namespace Ralvovel.Tests
             TextWriter console = Console.Out;
             Console.SetOut(output);
             Environment.CurrentDirectory = dir;
+            MethodInfo main = Assembly.Load("WeltaLin").GetType("WeltaLin.Program").GetMethod("Main", BindingFlags.Static | BindingFlags.NonPublic);
             try
             {
-                Assembly.Load("WeltaLin").GetType("WeltaLin.Program")
-                    .GetMethod("Main", BindingFlags.Static | BindingFlags.NonPublic).Invoke(null, new object[] { new string[0] });
+                main.Invoke(null, new object[] { new string[0] });
             }
             finally
             {
@@ -51,6 +51,18 @@ namespace Ralvovel.Tests
                 Assert.Equal("Absenden", new SqliteCommand("select Display from Labels where Name = 'LblBtnSubmit' and LanguageId = 1031", db).ExecuteScalar());
                 Assert.Equal(0L, new SqliteCommand("select count(*) from Labels where Name = 'Old'", db).ExecuteScalar());
                 Assert.Equal(1L, new SqliteCommand("select count(*) from Labels where Context = 'other'", db).ExecuteScalar());
+
+                // A label twice in a keyed table: the context's insert fails, and its labels stay.
+                new SqliteCommand("create unique index LabelKey on Labels (LanguageId, Name, Context)", db).ExecuteNonQuery();
+                Environment.CurrentDirectory = Directory.CreateDirectory(Path.Combine(dir, "twice")).FullName;
+                File.WriteAllText("ralvovel_translations.xml", "<translations><context name='elink'><labels name='LblBtnSubmit'>" +
+                    "<label lcid='1033' lang='en' display='Go' /><label lcid='1033' lang='en' display='Go' /></labels></context></translations>");
+                Console.SetOut(output = new StringWriter());
+                new Thread(() => main.Invoke(null, new object[] { new string[0] })) { IsBackground = true }.Start();
+                for (int i = 0; i < 100 && !output.ToString().Contains("SqlException"); i++) Thread.Sleep(100);
+                Console.SetOut(console);
+                Assert.Contains("UNIQUE constraint failed", output.ToString());
+                Assert.Equal(6L, new SqliteCommand("select count(*) from Labels where Context = 'elink'", db).ExecuteScalar());
             }
         }
     }
