@@ -9,7 +9,7 @@ namespace Ralvovel.Tests
     // The CRM stand-in's data file of the tests.
     internal static class Crm
     {
-        private static readonly string File = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "crmdata.xml");
+        internal static readonly string File = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "crmdata.xml");
 
         internal static void Reset()
         {

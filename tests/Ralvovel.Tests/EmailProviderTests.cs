@@ -79,13 +79,12 @@ namespace Ralvovel.Tests
         public void SenderSignsAndEncryptsForTheRecipient()
         {
             string secure = "<SignCertificate>" + Sales + "</SignCertificate><EncryptCertificate>" + Sales + "</EncryptCertificate>";
-            string data = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "crmdata.xml");
-            string records = File.ReadAllText(data);
+            string records = File.ReadAllText(Crm.File);
             // An attachment that can't be decoded: the mail is not sent in plain form instead.
-            File.WriteAllText(data, records.Replace("aGVsbG8=", "*"));
+            File.WriteAllText(Crm.File, records.Replace("aGVsbG8=", "*"));
             new RalvovelSender(Configuration(secure), new ManualResetEvent(false)).Run();
             Assert.Empty(Directory.GetFiles("pickup"));
-            File.WriteAllText(data, records);
+            File.WriteAllText(Crm.File, records);
 
             MimeMessage mail = MimeMessage.Load(new MemoryStream(System.Text.Encoding.UTF8.GetBytes(Send(secure))));
 
