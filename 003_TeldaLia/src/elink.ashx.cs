@@ -72,7 +72,7 @@ namespace TeldaLia{
             emd = (DynamicEntity)((RetrieveResponse)svc.Execute(new RetrieveRequest() {
                 Target = new TargetRetrieveDynamic() { EntityName = "email", EntityId = ((Key)emd.Properties["activityid"]).Value },
                 ReturnDynamicEntities = true,
-                ColumnSet = new ColumnSet(C.columnsEmail)
+                ColumnSet = new ColumnSet(Columns.Email)
             })).BusinessEntity;
             if (emd.Properties.Contains("ralvovel_readcount")) {
                 readc = ((CrmNumber)emd.Properties["ralvovel_readcount"]).Value + 1;
@@ -127,9 +127,9 @@ namespace TeldaLia{
 
                 if (qParms.ContainsKey("tn")) {
                     string templatep = qParms["tn"];
-                    int creator = templatep.LastIndexOf(@"[");
+                    int bracket = templatep.LastIndexOf(@"[");
                     int pickval = 0;
-                    switch (templatep.Substring(creator + 1, templatep.Length - creator - 2)) {
+                    switch (templatep.Substring(bracket + 1, templatep.Length - bracket - 2)) {
                         case "p":
                             pickval = 1;
                             break;
@@ -145,7 +145,7 @@ namespace TeldaLia{
                     }
                     ecProps.Add(CrmTypes.CreateStringProperty("ralvovel_templatename", templatep));
                     if (pickval > 0)
-                        ecProps.Add(CrmTypes.CreatePicklistProperty("ralvovel_clicktype", new Picklist((int)pickval)));
+                        ecProps.Add(CrmTypes.CreatePicklistProperty("ralvovel_clicktype", new Picklist(pickval)));
                 }
                 XPathNavigator actvrec;
                 var em = svc.Fetch(string.Format("<fetch mapping=\"logical\" count=\"50\" version=\"1.0\"><entity name=\"email\"><filter><condition attribute=\"activityid\" operator=\"eq\" value=\"{0}\" /></filter><link-entity name=\"campaignactivity\" from=\"activityid\" to=\"regardingobjectid\" alias=\"ca\" link-type=\"outer\"><attribute name=\"subject\" /><attribute name=\"regardingobjectid\" /></link-entity><link-entity name=\"bulkoperation\" from=\"activityid\" to=\"regardingobjectid\" alias=\"bo\" link-type=\"outer\"><attribute name=\"subject\" /></link-entity></entity></fetch>", SecurityElement.Escape(qParms["e"])));
@@ -166,9 +166,9 @@ namespace TeldaLia{
                 if (!ecProps.Contains("ralvovel_clicktype")) ecProps.Add(CrmTypes.CreatePicklistProperty("ralvovel_clicktype", new Picklist(6)));
                 DynamicEntity emdc = new DynamicEntity(@"ralvovel_emailclick");
                 emdc.Properties = ecProps;
-                Guid ecid = ((CreateResponse)svc.Execute(new CreateRequest { Target = new TargetCreateDynamic { Entity = emdc } })).id;
+                svc.Execute(new CreateRequest { Target = new TargetCreateDynamic { Entity = emdc } });
             } else {
-                WhoAmIResponse whoAmI = (WhoAmIResponse)svc.Execute(new WhoAmIRequest());
+                svc.Execute(new WhoAmIRequest());
             }
         }
 
@@ -214,21 +214,21 @@ namespace TeldaLia{
             string[] pair = qstr.Split(new char[] { '=' });
             string key = pair[0];
             string val = pair[1];
-            string vv = string.Empty;
-            bool kk;
+            string values = string.Empty;
+            bool hasKey;
             if (qAction == null) qAction = new Dictionary<string, string>();
             if (val.Equals(@"hash") || key.Equals(@"hash")) {
                 if (!qAction.ContainsKey(@"hash")) qAction.Add(@"hash", key);
             } else {
-                kk = qAction.ContainsKey(key);
-                vv = kk ? qAction[key] + val : val;
-                if (vv.Contains(@"False") && vv.Contains("on")) {
-                    if (kk)
-                        qAction[key] = '+'.ToString();
+                hasKey = qAction.ContainsKey(key);
+                values = hasKey ? qAction[key] + val : val;
+                if (values.Contains(@"False") && values.Contains("on")) {
+                    if (hasKey)
+                        qAction[key] = "+";
                     else
-                        qAction.Add(key, '+'.ToString());
-                } else if (vv.Contains(@"True") && vv.Contains("on")) {
-                    if (kk) qAction.Remove(key);
+                        qAction.Add(key, "+");
+                } else if (values.Contains(@"True") && values.Contains("on")) {
+                    if (hasKey) qAction.Remove(key);
                 } else {
                     qAction.Add(key, val);
                 }
@@ -238,32 +238,32 @@ namespace TeldaLia{
             foreach (string kstr in qAction.Keys) {
                 if (kstr.Equals("hash")) continue;
                 Guid listId = new Guid(kstr);
-                int add0rem1 = qAction[kstr].Equals('+'.ToString()) ? 1 : qAction[kstr].Equals(@"True") ? -1 : 0;
-                if (add0rem1 == 1) {
+                int addOrRemove = qAction[kstr].Equals("+") ? 1 : qAction[kstr].Equals(@"True") ? -1 : 0;
+                if (addOrRemove == 1) {
                     AddMemberListRequest list = new AddMemberListRequest();
                     list.EntityId = recipid;
                     list.ListId = listId;
                     svc.Execute(list);
-                } else if (add0rem1 == -1) {
+                } else if (addOrRemove == -1) {
                     RemoveMemberListRequest rem = new RemoveMemberListRequest();
                     rem.EntityId = recipid;
                     rem.ListId = listId;
                     svc.Execute(rem);
                 }
 
-                if (add0rem1 != 0) {
+                if (addOrRemove != 0) {
                     try {
                         string reciptype = getListType(listId, svc);
                         DynamicEntity dem = new DynamicEntity("ralvovel_listsubscription");
-                        dem.Properties.Add(new CrmBooleanProperty("ralvovel_subscribed", new CrmBoolean(add0rem1 == 1)));
+                        dem.Properties.Add(new CrmBooleanProperty("ralvovel_subscribed", new CrmBoolean(addOrRemove == 1)));
                         dem.Properties.Add(new LookupProperty("ralvovel_listid", new Lookup(@"list", listId)));
                         dem.Properties.Add(new LookupProperty(string.Format("ralvovel_{0}id", reciptype), new Lookup(reciptype, recipid)));
                         dem.Properties.Add(new StringProperty(@"ralvovel_entityid", string.Format("{{{0}}}", recipid.ToString().ToLower())));
-                        Guid subid = ((CreateResponse)svc.Execute(new CreateRequest {
+                        svc.Execute(new CreateRequest {
                             Target = new TargetCreateDynamic {
                                 Entity = dem
                             }
-                        })).id;
+                        });
                     } catch { }
                 }
             }
@@ -277,7 +277,7 @@ namespace TeldaLia{
             string surl = RalvovelServices.getCachedSetting("ServerUrl");
             MetadataService ms = RalvovelServices.GetMetadataService(surl, qParms["o"], Guid.Empty, svc.Credentials);
             string recipty = string.Empty;
-            string reciptyp = string.Empty;
+            string othertype = string.Empty;
             bool bUpdated = false;
             string rresult = string.Empty;
             int rectype = 0;
@@ -293,10 +293,10 @@ namespace TeldaLia{
                 if (orec != null) {
                     switch (orec.Name) {
                         case "c.parentcustomerid":
-                            reciptyp = @"account";
+                            othertype = @"account";
                             break;
                         case "a.primarycontactid":
-                            reciptyp = @"contact";
+                            othertype = @"contact";
                             break;
                     }
                     otherid = new Guid(orec.Value);
@@ -306,14 +306,14 @@ namespace TeldaLia{
             }
 
             foreach (string kr in qParms.Keys) {
-                string kk = Uri.UnescapeDataString(kr);
-                for (int attsrc = 0; attsrc < (!string.IsNullOrEmpty(reciptyp) ? 2 : 1); attsrc++) {
-                    string enttype = (attsrc == 0) ? recipty : reciptyp;
+                string key = Uri.UnescapeDataString(kr);
+                for (int attsrc = 0; attsrc < (!string.IsNullOrEmpty(othertype) ? 2 : 1); attsrc++) {
+                    string enttype = (attsrc == 0) ? recipty : othertype;
                     DynamicEntity demod = (attsrc == 0) ? de : dep;
-                    if (enttype.Length > 0 && kk.StartsWith(enttype + ':')) {
-                        string aname = kk.Split(':')[1].Split('/')[0];
+                    if (enttype.Length > 0 && key.StartsWith(enttype + ':')) {
+                        string aname = key.Split(':')[1].Split('/')[0];
                         string avalue = Uri.UnescapeDataString(qParms[kr].Replace('+', ' '));
-                        AttributeMetadata attributeMetadata = RalvovelServices.getAttributeMetadata(kk, ms);
+                        AttributeMetadata attributeMetadata = RalvovelServices.getAttributeMetadata(key, ms);
                         switch (attributeMetadata.AttributeType.Value) {
                             case AttributeType.String:
                             case AttributeType.Memo:
@@ -321,27 +321,27 @@ namespace TeldaLia{
                                 break;
                             case AttributeType.Picklist:
                                 if (string.IsNullOrEmpty(avalue)) break;
-                                int pransw;
-                                if (!int.TryParse(avalue, out pransw)) break;
-                                demod.Properties.Add(CrmTypes.CreatePicklistProperty(aname, new Picklist(pransw)));
+                                int pickvalue;
+                                if (!int.TryParse(avalue, out pickvalue)) break;
+                                demod.Properties.Add(CrmTypes.CreatePicklistProperty(aname, new Picklist(pickvalue)));
                                 break;
                             case AttributeType.Boolean:
                                 if (string.IsNullOrEmpty(avalue)) break;
-                                bool branswer;
-                                if (!bool.TryParse(avalue, out branswer)) break;
-                                demod.Properties.Add(CrmTypes.CreateCrmBooleanProperty(aname, new CrmBoolean(branswer)));
+                                bool boolvalue;
+                                if (!bool.TryParse(avalue, out boolvalue)) break;
+                                demod.Properties.Add(CrmTypes.CreateCrmBooleanProperty(aname, new CrmBoolean(boolvalue)));
                                 break;
                             case AttributeType.Money:
                                 if (string.IsNullOrEmpty(avalue)) break;
-                                decimal prans;
-                                if (!decimal.TryParse(avalue, out prans)) break;
-                                demod.Properties.Add(CrmTypes.CreateCrmMoneyProperty(aname, new CrmMoney(prans)));
+                                decimal moneyvalue;
+                                if (!decimal.TryParse(avalue, out moneyvalue)) break;
+                                demod.Properties.Add(CrmTypes.CreateCrmMoneyProperty(aname, new CrmMoney(moneyvalue)));
                                 break;
                             case AttributeType.Integer:
                                 if (string.IsNullOrEmpty(avalue)) break;
-                                int ncraw;
-                                if (!int.TryParse(avalue, out ncraw)) break;
-                                demod.Properties.Add(CrmTypes.CreateCrmNumberProperty(aname, new CrmNumber(ncraw)));
+                                int numbervalue;
+                                if (!int.TryParse(avalue, out numbervalue)) break;
+                                demod.Properties.Add(CrmTypes.CreateCrmNumberProperty(aname, new CrmNumber(numbervalue)));
                                 break;
                         }
                         bUpdated = true;
@@ -359,8 +359,8 @@ namespace TeldaLia{
                     }
                 });
                 if (dep.Properties.Count > 0) {
-                    dep.Name = reciptyp;
-                    dep.Properties.Add(CrmTypes.CreateKeyProperty(string.Format("{0}id", reciptyp), new Key(otherid)));
+                    dep.Name = othertype;
+                    dep.Properties.Add(CrmTypes.CreateKeyProperty(string.Format("{0}id", othertype), new Key(otherid)));
                     svc.Execute(new UpdateRequest {
                         Target = new TargetUpdateDynamic {
                             Entity = dep
@@ -377,8 +377,8 @@ namespace TeldaLia{
             string lang, CrmService svc, string encorg, string localizationsPath, string trackUrl) {
             StringBuilder sb = new StringBuilder();
             bool bUpdatable = true;
-            reply = reply = "{0}";
-            string resetlang = mergeTemplate(qParms, ref reply, null, ref lang, ref bUpdatable, svc, encorg, localizationsPath, trackUrl);
+            reply = "{0}";
+            string templateName = mergeTemplate(qParms, ref reply, null, ref lang, ref bUpdatable, svc, encorg, localizationsPath, trackUrl);
             if (bUpdatable) {
                 foreach (string qkey in qParms.Keys) {
                     sb.AppendFormat(@"<input type=""hidden"" name=""{0}"" value=""{1}"" />", HttpUtility.HtmlAttributeEncode(qkey), HttpUtility.HtmlAttributeEncode(qParms[qkey]));
@@ -387,7 +387,7 @@ namespace TeldaLia{
                 sb.AppendFormat(@"<input type=""submit"" title=""{0}"" value=""{0}"" />", RalvovelServices.getLabel(@"LblBtnSubmit", lang, localizationsPath, getCreds()));
             }
             reply = reply.Replace("{0}", sb.ToString());
-            return resetlang;
+            return templateName;
         }
 
         private static string mergeTemplate(Dictionary<string, string> qParms, ref string reply, string label, ref string lang, ref bool bUpdatable,
@@ -453,7 +453,7 @@ namespace TeldaLia{
                     EntityId = new Guid(tmplId)
                 },
                 ReturnDynamicEntities = true,
-                ColumnSet = new ColumnSet(C.columnsTemplate)
+                ColumnSet = new ColumnSet(Columns.Template)
             })).BusinessEntity;
             tinfo = new TemplateInfo();
             tinfo.TemplateLCID = ((CrmNumber)demt.Properties["languagecode"]).Value.ToString();
@@ -461,7 +461,7 @@ namespace TeldaLia{
             string templateSub = xsubjPattern.Replace(demt.Properties["subjectpresentationxml"].ToString(), "$1");
             string styles = string.Empty;
             string templateValue = demt.Properties["presentationxml"].ToString();
-            System.Xml.XPath.XPathDocument doc = new System.Xml.XPath.XPathDocument(new MemoryStream(Encoding.UTF8.GetBytes(templateValue)));
+            XPathDocument doc = new XPathDocument(new MemoryStream(Encoding.UTF8.GetBytes(templateValue)));
 
             XslCompiledTransform xsl = getXslTemplate();
             using (MemoryStream sw = new MemoryStream()) {
@@ -488,15 +488,15 @@ namespace TeldaLia{
 
         private static XslCompiledTransform getXslTemplate() {
             string ekey = @"styles/template.xslt";
-            XslCompiledTransform encorg = (XslCompiledTransform)HttpRuntime.Cache[ekey];
-            if (encorg == null) {
+            XslCompiledTransform xsl = (XslCompiledTransform)HttpRuntime.Cache[ekey];
+            if (xsl == null) {
                 string spath = Path.Combine(mapPath, @"styles/template.xslt");
-                encorg = new XslCompiledTransform();
+                xsl = new XslCompiledTransform();
                 using (XmlTextReader reader = new XmlTextReader(spath))
-                    encorg.Load(reader);
-                RalvovelServices.addCacheObject(ekey, encorg);
+                    xsl.Load(reader);
+                RalvovelServices.addCacheObject(ekey, xsl);
             }
-            return encorg;
+            return xsl;
         }
 
         public bool IsReusable {
