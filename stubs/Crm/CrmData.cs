@@ -1,6 +1,6 @@
 // Stand-in for the Microsoft CRM 4.0 server behind the SDK services: one XML data file, named by the
 // CrmStandInData app setting (relative to the program's folder), read and written on each call.
-// Its root carries organizationid and userid; each child is a record named by its entity, each
+// Its root carries organizationid; each child is a record named by its entity, each
 // record's child an attribute with its type (see AttributeType), lookups with entity and name:
 //   <contact><contactid type="primarykey">{...}</contactid><firstname type="string">Ann</firstname></contact>
 //   <email>... <to type="partylist"><party entity="contact" name="Ann" address="ann@example.com">{...}</party></to></email>

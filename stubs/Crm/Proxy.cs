@@ -16,7 +16,7 @@ namespace Microsoft.Crm.Sdk.Proxy
         public Response Execute(Request request)
         {
             if (request is WhoAmIRequest)
-                return new WhoAmIResponse { UserId = CrmStandIn.CrmData.Id("userid"), OrganizationId = CrmStandIn.CrmData.Id("organizationid") };
+                return new WhoAmIResponse { OrganizationId = CrmStandIn.CrmData.Id("organizationid") };
             throw new NotSupportedException(request.GetType().Name);
         }
     }
@@ -25,7 +25,7 @@ namespace Microsoft.Crm.Sdk.Proxy
     public abstract class Request { }
     public abstract class Response { }
     public class WhoAmIRequest : Request { }
-    public class WhoAmIResponse : Response { public Guid UserId; public Guid OrganizationId; }
+    public class WhoAmIResponse : Response { public Guid OrganizationId; }
 
     public abstract class BusinessEntity { }
     public class BusinessEntityCollection { public BusinessEntity[] BusinessEntities; }

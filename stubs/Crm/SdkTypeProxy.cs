@@ -25,7 +25,8 @@ namespace Microsoft.Crm.SdkTypeProxy
                 case RetrieveRequest retrieve:
                     return new RetrieveResponse { BusinessEntity = CrmData.Retrieve(retrieve.Target.EntityName, retrieve.Target.EntityId, retrieve.ColumnSet.Attributes) };
                 case CreateRequest create:
-                    return new CreateResponse { id = CrmData.Create(create.Target.Entity) };
+                    CrmData.Create(create.Target.Entity);
+                    return new CreateResponse();
                 case UpdateRequest update:
                     CrmData.Update(update.Target.Entity);
                     return new UpdateResponse();
@@ -37,8 +38,8 @@ namespace Microsoft.Crm.SdkTypeProxy
                     return new RemoveMemberListResponse();
                 case ExecuteFetchRequest fetch:
                     return new ExecuteFetchResponse { FetchXmlResult = CrmData.Fetch(fetch.FetchXml) };
-                case WhoAmIRequest whoAmI:
-                    return new WhoAmIResponse { UserId = CrmData.Id("userid"), OrganizationId = CrmData.Id("organizationid") };
+                case WhoAmIRequest _:
+                    return new WhoAmIResponse();
             }
             throw new NotSupportedException(request.GetType().Name);
         }
@@ -54,7 +55,7 @@ namespace Microsoft.Crm.SdkTypeProxy
     public class RetrieveRequest : Request { public TargetRetrieveDynamic Target; public ColumnSet ColumnSet; public bool ReturnDynamicEntities; }
     public class RetrieveResponse : Response { public BusinessEntity BusinessEntity; }
     public class CreateRequest : Request { public TargetCreateDynamic Target; }
-    public class CreateResponse : Response { public Guid id; }
+    public class CreateResponse : Response { }
     public class UpdateRequest : Request { public TargetUpdateDynamic Target; }
     public class UpdateResponse : Response { }
     public class AddMemberListRequest : Request { public Guid ListId; public Guid EntityId; }
@@ -64,7 +65,7 @@ namespace Microsoft.Crm.SdkTypeProxy
     public class ExecuteFetchRequest : Request { public string FetchXml; }
     public class ExecuteFetchResponse : Response { public string FetchXmlResult; }
     public class WhoAmIRequest : Request { }
-    public class WhoAmIResponse : Response { public Guid UserId; public Guid OrganizationId; }
+    public class WhoAmIResponse : Response { }
 }
 
 namespace Microsoft.Crm.SdkTypeProxy.Metadata
