@@ -77,7 +77,7 @@ namespace KeepAliveService
 			// again.
 			if (MainExecutionThread == null)
 			{
-				MainExecutionThread = new System.Threading.Thread(this.Run);
+				MainExecutionThread = new Thread(this.Run);
 				MainExecutionThread.Start();
 			}
 		}
@@ -184,11 +184,10 @@ namespace KeepAliveService
 			List<string> lines;
 			if (configFile.Exists)
 			{
-				string what = File.ReadAllText(configFile.FullName);
+				string text = File.ReadAllText(configFile.FullName);
 				// Splitting on both characters handles CRLF and LF files; empty entries drop blank
 				// lines.
-				string[] whatlines = what.Split(new char[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries);
-				lines = new List<string>(whatlines);
+				lines = new List<string>(text.Split(new char[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries));
 			}
 			else
 			{
@@ -299,9 +298,9 @@ namespace KeepAliveService
 						// Without view placeholders, each URL yields one entry per server and
 						// organization; with them, one per matching saved view.
 						string localizedUrl = constantUrl.Replace("$SERVER", server.ServerNameAndPort).Replace("$ORG", org);
-						int viewETLIndex = localizedUrl.IndexOf("$VIEW-ETC");
+						int viewETCIndex = localizedUrl.IndexOf("$VIEW-ETC");
 						int viewIDIndex = localizedUrl.IndexOf("$VIEW-ID");
-						if (viewETLIndex == -1 && viewIDIndex == -1)
+						if (viewETCIndex == -1 && viewIDIndex == -1)
 						{
 							UrlsToPing.Add(localizedUrl);
 						}
@@ -324,16 +323,14 @@ namespace KeepAliveService
 								XmlNode fetch = node.SelectSingleNode("fetchxml");
 								if (fetch != null)
 								{
-									string fetchType = fetch.InnerText; //Not used
-									string viewEtl = node.SelectSingleNode("returnedtypecode").InnerText;
+									string viewEtc = node.SelectSingleNode("returnedtypecode").InnerText;
 									string viewId = node.SelectSingleNode("savedqueryid").InnerText;
-									int queryType = int.Parse(node.SelectSingleNode("querytype").InnerText);
-									QueryTypes queryTypes = (QueryTypes)queryType;
+									QueryTypes queryType = (QueryTypes)int.Parse(node.SelectSingleNode("querytype").InnerText);
 									// Only view types listed under VIEWTYPES are kept; with none
 									// listed, no view URLs are added.
-									if (ViewTypes.Contains(queryTypes))
+									if (ViewTypes.Contains(queryType))
 									{
-										string url = localizedUrl.Replace("$VIEW-ETC", viewEtl).Replace("$VIEW-ID", viewId);
+										string url = localizedUrl.Replace("$VIEW-ETC", viewEtc).Replace("$VIEW-ID", viewId);
 										UrlsToPing.Add(url);
 									}
 								}
