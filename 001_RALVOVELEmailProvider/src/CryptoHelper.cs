@@ -82,7 +82,7 @@ namespace RALVOVELEmailProvider
         }
 
         // The content of an opaque CMS signed-data blob.
-        public static byte[] ExtractEnvelopedData(byte[] data, out Exception error)
+        public static byte[] ExtractSignedContent(byte[] data, out Exception error)
         {
             return Try(() =>
             {

@@ -70,7 +70,6 @@ namespace RALVOVELEmailProvider
             try {
                 oMessage = (MessageClass)pop3EmailMessage.EnvelopeMessage;
 
-                int i;
                 if (oMessage.ContentMediaType.IndexOf(EmailConstants.cCompareEncryptedContentType, 0, StringComparison.InvariantCultureIgnoreCase) > -1)
                 {
                     this.logger.Log(EventLogEntryType.Information, LogLevel.High, String.Format("{0}\r\n{1}\r\n{2}\r\n{3}\r\n{4}",
@@ -86,7 +85,7 @@ namespace RALVOVELEmailProvider
                     mStream.Flush();
                     mStream.SetEOS();
                     mStream = oMessage.BodyPart.GetDecodedContentStream();
-                    bContent = CryptoHelper.ExtractEnvelopedData((byte[])mStream.Read(-1), out storeException);
+                    bContent = CryptoHelper.ExtractSignedContent((byte[])mStream.Read(-1), out storeException);
                     if (storeException != null)
                         throw new Exception(EmailConstants.cLogErrorGettingSignedContent, storeException);
                     // Save the decrypted content
@@ -105,13 +104,13 @@ namespace RALVOVELEmailProvider
                     this.logger.Log(EventLogEntryType.Information, LogLevel.High, String.Format("{0}\r\n{1}\r\n{2}\r\n{3}\r\n{4}",
                         EmailConstants.cLogStoringCertificate, emailMessage.Subject, this.MailboxName, this.serverUri, oMessage.From));
                     // The message is signed then store the certificate
-                    for (i = 1; i <= oMessage.BodyParts.Count; i++)
+                    for (int i = 1; i <= oMessage.BodyParts.Count; i++)
                     {
                         mbodyPart = oMessage.BodyParts[i];
                         if (mbodyPart.ContentMediaType.IndexOf(EmailConstants.cCompareSignatureBodyPartContentType, 0, StringComparison.InvariantCultureIgnoreCase) > -1)
                         {
                             mStream = mbodyPart.GetDecodedContentStream();
-                            CryptoHelper.StoreRecipientCertificate((Byte[])mStream.Read(-1), out storeException);
+                            CryptoHelper.StoreRecipientCertificate((byte[])mStream.Read(-1), out storeException);
                             if (storeException != null)
                                 throw new Exception(EmailConstants.cLogErrorStoringCertificate, storeException);
                             oMessage.BodyParts.Delete(mbodyPart);

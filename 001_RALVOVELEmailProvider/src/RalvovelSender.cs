@@ -218,7 +218,7 @@ namespace RALVOVELEmailProvider
             if (!body.Contains("<body "))
             {
                 String head = String.Format("<title>{0}</title>{1}", subject, style);
-                body = System.String.Format(EmailConstants.cModelHtml, head, body);
+                body = String.Format(EmailConstants.cModelHtml, head, body);
             }
             mailMessage.Subject = subject;
             mailMessage.BodyEncoding = this.GetEncoding();
