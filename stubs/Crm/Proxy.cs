@@ -1,6 +1,6 @@
-// Stand-in for the CRM 4.0 web-service proxy (Microsoft.Crm.Sdk.Proxy) that 001 and 002 are
-// built against: plain public fields, as a generated proxy has them. The service reads the
-// stand-in's data file (CrmData) instead of calling a CRM server.
+// Stand-in for the CRM 4.0 web-service proxy (Microsoft.Crm.Sdk.Proxy) that RALVOVELEmailProvider and
+// KeepAliveService are built against: plain public fields, as a generated proxy has them. The service
+// reads the stand-in's data file (CrmData) instead of calling a CRM server.
 using System;
 
 namespace Microsoft.Crm.Sdk.Proxy

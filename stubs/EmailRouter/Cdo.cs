@@ -1,7 +1,8 @@
 // Stand-in for CDO for Windows (CDOSYS) and ADO's Stream (ADODB), COM libraries that can't be had
-// here: the message, body parts and streams that 001's receiver uses, over MimeKit. A body part's
-// GetStream() is the part with its headers, and text written to it replaces the part on Flush;
-// GetDecodedContentStream() is its decoded content; the message's GetStream() is the whole message.
+// here: the message, body parts and streams that RALVOVELEmailProvider's receiver uses, over MimeKit.
+// A body part's GetStream() is the part with its headers, and text written to it replaces the part on
+// Flush; GetDecodedContentStream() is its decoded content; the message's GetStream() is the whole
+// message.
 using System;
 using System.IO;
 using System.Text;

@@ -1,10 +1,10 @@
 // Stand-in for the CRM 4.0 E-mail Router's provider framework (Microsoft.Crm.Tools.Email.Providers),
-// which can't be had here: configuration, logger, messages and the polling providers that 001's
-// sender and receiver derive from. Each Run is one polling pass. The sender's pass takes the CRM
-// stand-in's pending e-mails (statuscode 6), calls PrepareMessage and sends with SmtpClient to the
-// pickup folder, then marks them sent (3); the receiver's pass reads each .eml file of its mailbox
-// folder, calls DeliverMessageInternal and removes the file. The settings are the elements of one
-// XML file; the logger writes to standard output.
+// which can't be had here: configuration, logger, messages and the polling providers that
+// RALVOVELEmailProvider's sender and receiver derive from. Each Run is one polling pass. The sender's
+// pass takes the CRM stand-in's pending e-mails (statuscode 6), calls PrepareMessage and sends with
+// SmtpClient to the pickup folder, then marks them sent (3); the receiver's pass reads each .eml file
+// of its mailbox folder, calls DeliverMessageInternal and removes the file. The settings are the
+// elements of one XML file; the logger writes to standard output.
 using System;
 using System.Diagnostics;
 using System.IO;
