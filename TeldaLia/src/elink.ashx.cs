@@ -445,7 +445,7 @@ namespace TeldaLia{
         }
 
         private static TemplateInfo getTemplateBody(string tmplId, CrmService svc) {
-            string tempkey = string.Format("{0}template_{1}", "ralvovel_", tmplId);
+            string tempkey = string.Format("ralvovel_template_{0}", tmplId);
             TemplateInfo tinfo = (TemplateInfo)HttpRuntime.Cache[tempkey];
             DynamicEntity demt = (DynamicEntity)((RetrieveResponse)svc.Execute(new RetrieveRequest() {
                 Target = new TargetRetrieveDynamic() {
