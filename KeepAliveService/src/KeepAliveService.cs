@@ -315,7 +315,7 @@ namespace KeepAliveService
 							service.CrmAuthenticationTokenValue.OrganizationName = org;
 
 							XmlDocument doc = new XmlDocument();
-							doc.LoadXml(service.Fetch(Resource1.AllQueries));
+							doc.LoadXml(service.Fetch(SavedQueries.AllQueries));
 
 							XmlNodeList nodes = doc.SelectNodes("resultset/result");
 							foreach (XmlNode node in nodes)
