@@ -43,20 +43,17 @@ namespace CrmStandIn
             return result;
         }
 
-        internal static Guid Create(DynamicEntity entity)
+        internal static void Create(DynamicEntity entity)
         {
             XElement data = XElement.Load(FileName);
             XElement record = new XElement(entity.Name);
-            Key key = entity.Properties.Select(p => p.Value).OfType<Key>().FirstOrDefault();
-            if (key == null)
+            if (!entity.Properties.Select(p => p.Value).OfType<Key>().Any())
             {
-                key = new Key(Guid.NewGuid());
-                record.Add(Attribute(entity.Name + "id", key, null));
+                record.Add(Attribute(entity.Name + "id", new Key(Guid.NewGuid()), null));
             }
             record.Add(entity.Properties.Select(p => Attribute(p.Name, p.Value, null)));
             data.Add(record);
             data.Save(FileName);
-            return key.Value;
         }
 
         internal static void Update(DynamicEntity entity)
